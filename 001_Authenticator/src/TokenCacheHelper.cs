@@ -81,7 +81,7 @@ namespace Authenticator
         {
             // Creates the folder under the user's local application data if it is missing; the
             // file name is fixed.
-            m_cacheFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AIP_MSAL");
+            m_cacheFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "AIP_MSAL");
             if (!Directory.Exists(m_cacheFilePath))
             {
                 Directory.CreateDirectory(m_cacheFilePath);
