@@ -102,7 +102,7 @@ namespace OfficeOpenXMLContentExtractor
             defaultCharsetForSubfiles = GetManagedCharsetEquivalent(defaultCharsetForSubfiles);
 
             // make legacy code page encodings available
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            System.Text.Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // The code-page provider has to be registered before GetEncoding, or names of legacy
             // code pages cannot be resolved.
             subfileEncoding = System.Text.Encoding.GetEncoding(defaultCharsetForSubfiles);

@@ -233,7 +233,7 @@ namespace OfficeOpenXMLContentExtractor
                                 inputStream.Canceled = true;
                                 cancelTokenSource.Cancel();
                                 pluginContext.Logger.LogMessage(LogLevel.WARNING, "DetectTypeFromStream timed out");
-                                task.Wait(TimeSpan.FromMilliseconds(timeoutTail));
+                                Task.WaitAny(new[] { task }, TimeSpan.FromMilliseconds(timeoutTail));
                                 return (int)ErrorCode.Timeout;
                             }
                         }
@@ -330,7 +330,7 @@ namespace OfficeOpenXMLContentExtractor
                                         outputStream.Canceled = true;
                                         cancelTokenSource.Cancel();
                                         pluginContext.Logger.LogMessage(LogLevel.WARNING, "ExtractTextStreamToStream timed out");
-                                        task.Wait(TimeSpan.FromMilliseconds(timeoutTail));
+                                        Task.WaitAny(new[] { task }, TimeSpan.FromMilliseconds(timeoutTail));
                                         return (int)ErrorCode.Timeout;
                                     }
                                 }
@@ -486,7 +486,7 @@ namespace OfficeOpenXMLContentExtractor
                                 outputStream.Canceled = true;
                                 cancelTokenSource.Cancel();
                                 pluginContext.Logger.LogMessage(LogLevel.WARNING, "ExtractSubFileToStream timed out");
-                                task.Wait(TimeSpan.FromMilliseconds(timeoutTail));
+                                Task.WaitAny(new[] { task }, TimeSpan.FromMilliseconds(timeoutTail));
                                 return (int)ErrorCode.Timeout;
                             }
                         }
@@ -594,7 +594,7 @@ namespace OfficeOpenXMLContentExtractor
                                     inputStream.Canceled = true;
                                     cancelTokenSource.Cancel();
                                     pluginContext.Logger.LogMessage(LogLevel.WARNING, "ExtractMetadataFromStream timed out");
-                                    task.Wait(TimeSpan.FromMilliseconds(timeoutTail));
+                                    Task.WaitAny(new[] { task }, TimeSpan.FromMilliseconds(timeoutTail));
                                     return (int)ErrorCode.Timeout;
                                 }
                             }

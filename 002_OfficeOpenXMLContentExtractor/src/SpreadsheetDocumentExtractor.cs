@@ -390,7 +390,11 @@ namespace OfficeOpenXMLContentExtractor
             {
                 xmlReader.MoveToContent();
 
-                if (xmlReader.ReadToFollowing("workbookPr"))
+                // workbookPr is optional and comes before sheets, so the search stops at sheets.
+                while (xmlReader.Read() && xmlReader.LocalName != "workbookPr" && xmlReader.LocalName != "sheets")
+                {
+                }
+                if (xmlReader.LocalName == "workbookPr")
                 {
                     var strDate1904 = xmlReader.GetAttribute("date1904");
                     if (!string.IsNullOrEmpty(strDate1904))
@@ -399,7 +403,7 @@ namespace OfficeOpenXMLContentExtractor
                     }
                 }
 
-                if (xmlReader.ReadToFollowing("sheets") &&
+                if ((xmlReader.LocalName == "sheets" || xmlReader.ReadToFollowing("sheets")) &&
                     xmlReader.ReadToDescendant("sheet"))
                 {
                     do

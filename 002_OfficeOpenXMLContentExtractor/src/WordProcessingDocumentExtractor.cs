@@ -112,8 +112,19 @@ namespace OfficeOpenXMLContentExtractor
                 pluginContext.Logger.LogMessage(LogLevel.FINE, "Exception occurred while parsing the XML document part" + e.StackTrace);
             }
 
-            // Only this step flushes explicitly. It runs after notes and comments, so it is also
-            // reached when both options are off.
+            try
+            {
+                //Extract the glossary
+                if (textExtractionOptionsForCurrentRequest.m_ExtractGlossary)
+                    ExtractGlossary(postTextOutput);
+            }
+            catch (XmlException e)
+            {
+                pluginContext.Logger.LogMessage(LogLevel.FINE, "Exception occurred while parsing the XML document part" + e.StackTrace);
+            }
+
+            // Only this step flushes explicitly. It runs after notes, comments and the glossary, so it is
+            // also reached when those options are off.
             postTextOutput.FlushToOutputStream();
         }
 

@@ -40,6 +40,13 @@ public enum ErrorCode
     STATUS_UNKWON_ERROR,
     STATUS_INVALID_PARAMETER,
     STATUS_TIMED_OUT,
+
+    Success = STATUS_SUCCESS,
+    FileTypeMismatch = STATUS_UNSUPPORTED_TYPE,
+    CorruptFileOrPassword = STATUS_INVALID_PACKAGE,
+    InternalError = STATUS_UNKWON_ERROR,
+    MissingFile = STATUS_INVALID_PARAMETER,
+    Timeout = STATUS_TIMED_OUT,
 };
 
     /// <summary>
