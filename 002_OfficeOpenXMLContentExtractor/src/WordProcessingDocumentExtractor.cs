@@ -618,9 +618,9 @@ namespace OfficeOpenXMLContentExtractor
             switch (reader.LocalName)
             {
                 case "t":
-                    // ReadElementContentAsString moves the reader past the end tag. The caller's
-                    // next MoveToNextElement then reads the node after that, not the text inside.
-                    string text = reader.ReadElementContentAsString();
+                    // ReadString leaves the reader on the end tag, so the caller's next
+                    // MoveToNextElement reads the node after it, such as a br in the same run.
+                    string text = reader.ReadString();
                     if (!string.IsNullOrEmpty(text))
                     {
                         if (style != null && style.AllCaps)
@@ -633,7 +633,7 @@ namespace OfficeOpenXMLContentExtractor
                     // its text node is reached later but never appended.
                     if (!textExtractionOptionsForCurrentRequest.m_ExtractTrackedChanges)
                         return true;
-                    string delText = reader.ReadElementContentAsString();
+                    string delText = reader.ReadString();
                     if (!string.IsNullOrEmpty(delText))
                     {
                         if (style != null && style.AllCaps)
