@@ -14,7 +14,7 @@ namespace SignInService
         private const string Environment = "login.microsoftonline.com";
 
         public static string FilePath => Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "AIP_MSAL", "AIP_MSAL.db");
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData, System.Environment.SpecialFolderOption.Create), "AIP_MSAL", "AIP_MSAL.db");
 
         /// <summary>
         /// One account with its id token and refresh token, and an access token per scope given.

@@ -28,7 +28,7 @@ namespace Authenticator.Tests
             // HOME holds .NET's CurrentUser certificate stores, where the stand-in's CA is trusted.
             string temp = Directory.CreateTempSubdirectory("authenticator-tests").FullName;
             Environment.SetEnvironmentVariable("HOME", temp);
-            // GetFolderPath gives "" for a missing folder, which would put the cache in the working directory.
+            // The local application data folder, which holds the cache file.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(temp, "data")).FullName);
             Environment.SetEnvironmentVariable("PROTECTEDDATA_MACHINE_KEY_DIR", Path.Combine(temp, "machine"));
             AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(temp, true);
