@@ -38,6 +38,8 @@ namespace Authenticator
             Trace.WriteLine("Authenticator:Authentication request received for - " + authConfig.m_authUserId);
             try
             {
+                // Each request gets a map of its own, so an earlier result is neither mixed in nor changed.
+                m_resultMap = new Dictionary<string, string>();
                 m_authId = authConfig.m_authUserId;
                 m_silentOnly = authConfig.m_silentOnly;
                 // Authenticate the user and get ALPolicy token

@@ -61,7 +61,7 @@ namespace OfficeOpenXMLContentExtractor
         {
             foreach (CustomXmlPart customXmlPart in GetCustomXMLParts())
             {
-                using (XmlReader metaReader = XmlReader.Create(customXmlPart.GetStream(System.IO.FileMode.Open, System.IO.FileAccess.Read)))
+                using (XmlReader metaReader = XmlReader.Create(customXmlPart.GetStream(System.IO.FileMode.Open, System.IO.FileAccess.Read), new XmlReaderSettings { CloseInput = true }))
                 {
                     var w3aDocument = XDocument.Load(metaReader);
                     // An XName given as a bare string has no namespace, so this matches only

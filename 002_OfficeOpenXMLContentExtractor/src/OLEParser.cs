@@ -448,6 +448,10 @@ namespace OfficeOpenXMLContentExtractor
                     {
                         int remainingSizeToRead = (int)nativeDataStream.Length;
                         int nativeDataSize = (int)Utility.CheckSizeAndReadUInt32(dataStream, ref remainingSizeToRead);
+                        if (nativeDataSize < 0 || remainingSizeToRead < nativeDataSize)
+                        {
+                            throw new UnkwnownOLE10NativeStreamException(4);
+                        }
 
                         using (StreamWrapper<OpenMcdf.CFStream> imageStream = nativeDataStream.CreateNewStreamWithParams(
                             dataStream.BaseStream.Position,
@@ -574,7 +578,7 @@ namespace OfficeOpenXMLContentExtractor
                     dataSize = (int)Utility.CheckSizeAndReadUInt32(dataStream, ref remainingSizeToRead);
                     // The embedded data must fit in what is left after the header, so the window
                     // built below never reaches past the end of the stream.
-                    if (remainingSizeToRead < dataSize)
+                    if (dataSize < 0 || remainingSizeToRead < dataSize)
                     {
                         throw new UnkwnownOLE10NativeStreamException(4);
                     }

@@ -38,7 +38,7 @@ namespace OfficeOpenXMLContentExtractor
         /// The map is keyed by the random handle given to native code and is cleared on every
         /// Initialize.
         /// </summary>
-        private static Dictionary<long, PluginContext> map = new Dictionary<long, PluginContext>();
+        private static ConcurrentDictionary<long, PluginContext> map = new ConcurrentDictionary<long, PluginContext>();
         private static Random random = new Random();
 
         private static object _lock = new object();
@@ -78,7 +78,7 @@ namespace OfficeOpenXMLContentExtractor
             // handle, so calls still carrying an old handle return MissingFile.
             map.Clear();
             var n = random.Next();
-            map.Add(n, pluginContext);
+            map[n] = pluginContext;
             // The native side receives a random key into the context map, not a managed reference.
             // Every entry point reads this 64-bit value back to find its context.
             Marshal.WriteInt64(pluginContextPtr, 0, n);

@@ -742,7 +742,7 @@ namespace OfficeOpenXMLContentExtractor
                                 }
                                 
                                 string currentCellT = commentReader.ReadElementString();
-                                if (withInternalNewLine)
+                                if (!withInternalNewLine)
                                 {
                                     currentCellT = currentCellT.Replace('\n', ' ');
                                 }

@@ -126,6 +126,7 @@ namespace OfficeOpenXMLContentExtractor
 			}
 
 			var data = binaryReader.ReadBytes((int)length);
+			remainingDataSize -= (int)length;
 			// Bytes are decoded as UTF-8 and trailing NUL characters are removed.
 			return System.Text.Encoding.UTF8.GetString(data).TrimEnd('\0');
 		}

@@ -187,7 +187,7 @@ namespace OfficeOpenXMLContentExtractor
                     ProcessOfficePrefix(reader, textOutput);
                     break;
                 case "dgm":
-                    ProcessDiagramPrefix(reader, textOutput);
+                    ProcessDiagramPrefix(currentPart, reader, textOutput);
                     break;
                 case "v":
                     ProcessVmlPrefix(currentPart, reader, textOutput);
@@ -487,7 +487,7 @@ namespace OfficeOpenXMLContentExtractor
             }
         }
 
-        private void ProcessDiagramPrefix(XmlReader reader, FormattingStringBuilder textOutput)
+        private void ProcessDiagramPrefix(OpenXmlPart currentPart, XmlReader reader, FormattingStringBuilder textOutput)
         {
             switch (reader.LocalName)
             {
@@ -502,7 +502,7 @@ namespace OfficeOpenXMLContentExtractor
                                     case "dm":
                                         string id = reader.Value;
                                         if (!string.IsNullOrEmpty(id))
-                                            ExtractDiagram(id, textOutput);
+                                            ExtractDiagram(id, currentPart, textOutput);
                                         break;
                                     default:
                                         break;
@@ -1121,13 +1121,11 @@ namespace OfficeOpenXMLContentExtractor
             }
         }
 
-        private void ExtractDiagram(string relationshipID, FormattingStringBuilder textOutput)
+        private void ExtractDiagram(string relationshipID, OpenXmlPart currentPart, FormattingStringBuilder textOutput)
         {
-            WordprocessingDocument documentDOM = package as WordprocessingDocument;
-
-            // The relationship id is looked up on the main document part, so only diagrams
-            // referenced from the body resolve here.
-            OpenXmlPart diagramPart = documentDOM.MainDocumentPart.GetPartById(relationshipID);
+            // The relationship id belongs to the part that refers to the diagram: the body, a
+            // header, a footer or a note.
+            OpenXmlPart diagramPart = currentPart.GetPartById(relationshipID);
             using (var stream = diagramPart.GetStream())
             using (XmlReader reader = XmlReader.Create(stream))
             {

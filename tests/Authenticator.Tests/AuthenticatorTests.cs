@@ -60,6 +60,19 @@ namespace Authenticator.Tests
             }, Authenticate(Alice.Username));
         }
 
+        [Fact]
+        public void ASecondRequestOnTheSameAuthenticatorGetsAMapOfItsOwn()
+        {
+            WriteCacheWithBothTokens(DataProtectionScope.CurrentUser);
+            var authenticator = new Authenticator();
+            ManagedAIPAuthConfig Request(string user) => new ManagedAIPAuthConfig { m_cliendId = ClientId, m_authUserId = user, m_silentOnly = true, m_proxyServer = "" };
+
+            Dictionary<string, string> first = authenticator.Authenticate(Request("bob@contoso.com"));
+
+            Assert.Equal(new[] { "PolicyAccessToken", "UserId", "RMSAccessToken", "ResultSuccess" }, authenticator.Authenticate(Request(Alice.Username)).Keys);
+            Assert.Equal(new[] { "UIAuthRequired", "ResultSuccess" }, first.Keys);
+        }
+
         [Theory]
         [InlineData("bob@contoso.com")]
         [InlineData("Alice@contoso.com")]

@@ -67,6 +67,18 @@ namespace OfficeOpenXMLContentExtractor.Tests
             Assert.Equal(all.Replace(expected, ""), Text(Document(), (TextExtractionOptions)without));
         }
 
+        [Fact]
+        public void ADiagramInAHeaderIsFoundThroughTheHeadersRelationships()
+        {
+            string header = "<w:p><w:r><w:drawing><a:graphic xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><a:graphicData>" +
+                "<dgm:relIds xmlns:dgm=\"http://schemas.openxmlformats.org/drawingml/2006/diagram\" r:dm=\"rId1\"/></a:graphicData></a:graphic></w:drawing></w:r></w:p>";
+            var document = Package(Related("word/document.xml", WordPart("header", "hdr", header)).Prepend(("word/document.xml", WordMain, $"<w:document {W}><w:body>{P("Body")}</w:body></w:document>"))
+                .Concat(Related("word/header.xml", ("diagramData", "word/data1.xml", "drawingml.diagramData", "<dgm:dataModel xmlns:dgm=\"http://schemas.openxmlformats.org/drawingml/2006/diagram\" " +
+                    "xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><dgm:ptLst><dgm:pt modelId=\"1\"><dgm:t><a:p><a:r><a:t>Node</a:t></a:r></a:p></dgm:t></dgm:pt></dgm:ptLst></dgm:dataModel>"))).ToArray());
+
+            Assert.Equal("<header>\nNode\n</header>\nBody\n", Text(document));
+        }
+
         [Theory]
         [InlineData("", "03-15-23\t2023/03/15 18:00")]
         [InlineData("<workbookPr date1904=\"1\"/>", "03-16-27\t2027/03/16 18:00")]
