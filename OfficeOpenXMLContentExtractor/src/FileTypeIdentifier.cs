@@ -38,11 +38,11 @@ namespace ParsersMDC
             }
             else if (SpreadsheetDocumentType.IsValidMainPartContentType(contentType))
             {
-                docType.m_documentType = SpreadsheetDocumentType.MainDocuemntTypes[SpreadsheetDocumentType.MainPartContentTypes[contentType]];
+                docType.m_documentType = SpreadsheetDocumentType.MainDocumentTypes[SpreadsheetDocumentType.MainPartContentTypes[contentType]];
             }
             else if (PresentationDocumentType.IsValidMainPartContentType(contentType))
             {
-                docType.m_documentType = PresentationDocumentType.MainDocuemntTypes[PresentationDocumentType.MainPartContentTypes[contentType]];
+                docType.m_documentType = PresentationDocumentType.MainDocumentTypes[PresentationDocumentType.MainPartContentTypes[contentType]];
             }
             else
             {

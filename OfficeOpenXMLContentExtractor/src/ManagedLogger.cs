@@ -10,13 +10,13 @@ namespace OfficeOpenXMLContentExtractor
     public class ManagedLogger : ILogger
     {
         private readonly IntPtr context;
-        private readonly LogMesageDelegate logMessage;
+        private readonly LogMessageDelegate logMessage;
 
         public ManagedLogger(IntPtr loggerPtr)
         {
             var logger = Marshal.PtrToStructure<Logger>(loggerPtr);
             context = logger.m_context;
-            logMessage = Marshal.GetDelegateForFunctionPointer<LogMesageDelegate>(logger.m_fpLogMessage);
+            logMessage = Marshal.GetDelegateForFunctionPointer<LogMessageDelegate>(logger.m_fpLogMessage);
         }
 
         public int LogMessage(LogLevel level, string message,

@@ -53,7 +53,7 @@ namespace OfficeOpenXMLContentExtractor
             metadata = new Dictionary<string, string>();
             GetApplicationProperties(ref metadata);
             GetCoreProperties(ref metadata);
-            GetCustomeProperties(ref metadata);
+            GetCustomProperties(ref metadata);
             GetCustomXMLProperties(ref metadata);
         }
 
@@ -269,7 +269,7 @@ namespace OfficeOpenXMLContentExtractor
             }
         }
 
-        private void GetCustomeProperties(ref Dictionary<string, string> metadata)
+        private void GetCustomProperties(ref Dictionary<string, string> metadata)
         {
             try
             {

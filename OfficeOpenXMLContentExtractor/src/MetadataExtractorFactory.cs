@@ -19,11 +19,11 @@ namespace OfficeOpenXMLContentExtractor
                 {
                     metaDataExtractor = new WordProcessingDocumentMetadataExtractor(pluginContext, inputStream);                       
                 }
-            else if (SpreadsheetDocumentType.MainDocuemntTypes.ContainsValue(docType.m_documentType))
+            else if (SpreadsheetDocumentType.MainDocumentTypes.ContainsValue(docType.m_documentType))
             {
                 metaDataExtractor = new SpreadsheetDocumentMetadataExtractor(pluginContext, inputStream);
             }
-            else if (PresentationDocumentType.MainDocuemntTypes.ContainsValue(docType.m_documentType))
+            else if (PresentationDocumentType.MainDocumentTypes.ContainsValue(docType.m_documentType))
             {
                 metaDataExtractor = new PresentationDocumentMetadataExtractor(pluginContext, inputStream);
             }

@@ -126,9 +126,9 @@ namespace OfficeOpenXMLContentExtractor
             public ParseException(string msg) : base(msg) { }
         }
 
-        private class UnkwnownOLE10NativeStreamException : ParseException
+        private class UnknownOLE10NativeStreamException : ParseException
         {
-            public UnkwnownOLE10NativeStreamException(int id) : base("unknown OLE10Native stream " + id) { }
+            public UnknownOLE10NativeStreamException(int id) : base("unknown OLE10Native stream " + id) { }
         }
 
 
@@ -450,7 +450,7 @@ namespace OfficeOpenXMLContentExtractor
                         int nativeDataSize = (int)Utility.CheckSizeAndReadUInt32(dataStream, ref remainingSizeToRead);
                         if (nativeDataSize < 0 || remainingSizeToRead < nativeDataSize)
                         {
-                            throw new UnkwnownOLE10NativeStreamException(4);
+                            throw new UnknownOLE10NativeStreamException(4);
                         }
 
                         using (StreamWrapper<OpenMcdf.CFStream> imageStream = nativeDataStream.CreateNewStreamWithParams(
@@ -550,13 +550,13 @@ namespace OfficeOpenXMLContentExtractor
                     // total native data size (4 bytes)
                     if ((uint)Utility.CheckSizeAndReadUInt32(dataStream, ref remainingSizeToRead) != nativeDataStream.Length - 4)
                     {
-                        throw new UnkwnownOLE10NativeStreamException(1);
+                        throw new UnknownOLE10NativeStreamException(1);
                     }
 
                     // marker - seems to be always 2 (2 bytes)
                     if (Utility.CheckSizeAndReadUInt16(dataStream, ref remainingSizeToRead) != 2)
                     {
-                        throw new UnkwnownOLE10NativeStreamException(2);
+                        throw new UnknownOLE10NativeStreamException(2);
                     }
                     // null terminated filename, decoded with the configured subfile charset
                     filename = subfileEncoding.GetString(Utility.ReadNullTerminatedString(dataStream, ref remainingSizeToRead)).Trim('\0');
@@ -566,7 +566,7 @@ namespace OfficeOpenXMLContentExtractor
                     // maker - seems to 0 0 3 0
                     if (Utility.CheckSizeAndReadUInt32(dataStream, ref remainingSizeToRead) != 196608)
                     {
-                        throw new UnkwnownOLE10NativeStreamException(3);
+                        throw new UnknownOLE10NativeStreamException(3);
                     }
 
                     // length of reference of actual data - seems to be 0
@@ -580,7 +580,7 @@ namespace OfficeOpenXMLContentExtractor
                     // built below never reaches past the end of the stream.
                     if (dataSize < 0 || remainingSizeToRead < dataSize)
                     {
-                        throw new UnkwnownOLE10NativeStreamException(4);
+                        throw new UnknownOLE10NativeStreamException(4);
                     }
                     logger.LogMessage(LogLevel.FINEST, "Found Ole10NativeStream. Filename: " + filename);
 

@@ -399,7 +399,7 @@ namespace OfficeOpenXMLContentExtractor
                 // The type is checked against the main Word, Excel and PowerPoint document types
                 // before the input stream is wrapped. Any other type is rejected with
                 // FileTypeMismatch.
-                if (!WordprocessingDocumentType.MainDocumentTypes.ContainsValue(docType.m_documentType) && !SpreadsheetDocumentType.MainDocuemntTypes.ContainsValue(docType.m_documentType) && !PresentationDocumentType.MainDocuemntTypes.ContainsValue(docType.m_documentType))
+                if (!WordprocessingDocumentType.MainDocumentTypes.ContainsValue(docType.m_documentType) && !SpreadsheetDocumentType.MainDocumentTypes.ContainsValue(docType.m_documentType) && !PresentationDocumentType.MainDocumentTypes.ContainsValue(docType.m_documentType))
                 {
                     pluginContext.Logger.LogMessage(OfficeOpenXMLContentExtractor.ManagedSPI.LogLevel.WARNING, "StartExtractionFromStream called for unsupported file type " + docType.m_documentType);
                     return (int)ErrorCode.FileTypeMismatch;

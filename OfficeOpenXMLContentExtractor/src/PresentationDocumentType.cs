@@ -62,7 +62,7 @@ namespace OfficeOpenXMLContentExtractor
             return ValidMainPartContentTypes.Contains(contentType);
         }
 
-        internal static Dictionary<PresentationDocument, string> MainDocuemntTypes
+        internal static Dictionary<PresentationDocument, string> MainDocumentTypes
         {
             get
             {

@@ -56,7 +56,7 @@ namespace OfficeOpenXMLContentExtractor
             return ValidMainPartContentTypes.Contains(contentType);
         }
 
-        internal static Dictionary<SpreadsheetDocument, string> MainDocuemntTypes
+        internal static Dictionary<SpreadsheetDocument, string> MainDocumentTypes
         {
             get
             {

@@ -20,11 +20,11 @@ namespace OfficeOpenXMLContentExtractor
 				{
 					textExtractor = new WordProcessingDocumentExtractor(pluginContext, inputStream, outputEncoding);
 				}
-				else if (SpreadsheetDocumentType.MainDocuemntTypes.ContainsValue(docType.m_documentType))
+				else if (SpreadsheetDocumentType.MainDocumentTypes.ContainsValue(docType.m_documentType))
 				{
 					textExtractor = new SpreadsheetDocumentExtractor(pluginContext, inputStream, outputEncoding);
 				}
-				else if (PresentationDocumentType.MainDocuemntTypes.ContainsValue(docType.m_documentType))
+				else if (PresentationDocumentType.MainDocumentTypes.ContainsValue(docType.m_documentType))
 				{
 					textExtractor = new PresentationDocumentExtractor(pluginContext, inputStream, outputEncoding);
 				}

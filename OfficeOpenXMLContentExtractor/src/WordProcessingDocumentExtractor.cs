@@ -287,15 +287,15 @@ namespace OfficeOpenXMLContentExtractor
                                                 {
                                                     if (reader.LocalName == "id")
                                                     {
-                                                        string endnodeId = reader.Value;
-                                                        if (!string.IsNullOrEmpty(endnodeId))
+                                                        string endnoteId = reader.Value;
+                                                        if (!string.IsNullOrEmpty(endnoteId))
                                                         {
                                                             /// Neither the Separator nor the Continuation or the Placeholder note should be extracted.
                                                             /// The -1 Id note is a combination of the Separator and Continuation notes which will imply that DLP will unnecessarily process 2 nearly equal files.
                                                             /// The 0 Id note is the Placeholder note.
                                                             ///
-                                                            if (!string.IsNullOrEmpty(endnodeId) && !endnodeId.Equals("0") && !endnodeId.Equals("-1"))
-                                                                output.Append(endnodeId);
+                                                            if (!string.IsNullOrEmpty(endnoteId) && !endnoteId.Equals("0") && !endnoteId.Equals("-1"))
+                                                                output.Append(endnoteId);
                                                         }
                                                     }
                                                 }

@@ -258,7 +258,7 @@ internal delegate int TellDelegateOutputStream(IntPtr stream);
 /// Delegate to function that log messages.
 /// </summary>
 /// 
-internal delegate int LogMesageDelegate(IntPtr logger, LogLevel level, IntPtr message, IntPtr sourceFile, int lineNumber);
+internal delegate int LogMessageDelegate(IntPtr logger, LogLevel level, IntPtr message, IntPtr sourceFile, int lineNumber);
 
 /// <summary>
 /// A bool return is marshalled by default as a four-byte Win32 BOOL.
