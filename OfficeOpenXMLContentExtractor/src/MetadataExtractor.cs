@@ -63,11 +63,11 @@ namespace OfficeOpenXMLContentExtractor
             {
                 using (XmlReader metaReader = XmlReader.Create(customXmlPart.GetStream(System.IO.FileMode.Open, System.IO.FileAccess.Read), new XmlReaderSettings { CloseInput = true }))
                 {
-                    var w3aDocument = XDocument.Load(metaReader);
+                    var customXmlDocument = XDocument.Load(metaReader);
                     // An XName given as a bare string has no namespace, so this matches only
                     // documentManagement elements that are not in a namespace. Elements are
                     // matched at any depth, in every custom XML part.
-                    foreach (XElement topElement in w3aDocument.Descendants("documentManagement"))
+                    foreach (XElement topElement in customXmlDocument.Descendants("documentManagement"))
                     {
                         // Only direct children are taken. e.Value joins the text of all
                         // descendants, so nested structure is flattened into one string. Children

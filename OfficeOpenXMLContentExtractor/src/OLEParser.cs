@@ -232,13 +232,13 @@ namespace OfficeOpenXMLContentExtractor
                             throw new Exception("Parse error: could not get stream with name:" + OLE10_NATIVE_STREAM_NAME);
                         }
 
-                        using (Stream stream1 = nativeDataStream.CreateNewStreamWithParams(
+                        using (Stream dataWindow = nativeDataStream.CreateNewStreamWithParams(
                             subfileEntry.Position,
                             subfileEntry.AttachmentSize
                         ))
                         {
-                            stream1.Seek(0L, SeekOrigin.Begin);
-                            SubfileExtractor.CopyDataToStream(stream1, outputStream);
+                            dataWindow.Seek(0L, SeekOrigin.Begin);
+                            SubfileExtractor.CopyDataToStream(dataWindow, outputStream);
                             return;
                         }
                     }
@@ -252,13 +252,13 @@ namespace OfficeOpenXMLContentExtractor
                     using (StreamWrapper<OpenMcdf.CFStream> stream = new StreamWrapper<OpenMcdf.CFStream>(cfStream,
                         DataReaderHelper.ReadDataFromCFStream, 0, cfStream.Size))
                     {
-                        using (Stream stream2 = stream.CreateNewStreamWithParams(
+                        using (Stream dataWindow = stream.CreateNewStreamWithParams(
                             subfileEntry.Position,
                             subfileEntry.AttachmentSize
                         ))
                         {
-                            stream2.Seek(0L, SeekOrigin.Begin);
-                            SubfileExtractor.CopyDataToStream(stream2, outputStream);
+                            dataWindow.Seek(0L, SeekOrigin.Begin);
+                            SubfileExtractor.CopyDataToStream(dataWindow, outputStream);
                             return;
                         }
                     }                    

@@ -68,12 +68,12 @@ namespace OfficeOpenXMLContentExtractor
         /// </summary>
         private static void Initialize(IntPtr logger, IntPtr textExtractionOptionsPtr, IntPtr imageExtractionOptionsPtr, IntPtr subfileExtractionOptionsPtr, IntPtr pluginConfigurationPtr, IntPtr pluginContextPtr)
         {
-            var logger1 = new ManagedLogger(logger);
+            var managedLogger = new ManagedLogger(logger);
             var textExtractionOptions = Marshal.PtrToStructure<OfficeOpenXMLContentExtractor.ManagedSPI.TextExtractionOptions>(textExtractionOptionsPtr);
             var imageExtractionOptions = Marshal.PtrToStructure<OfficeOpenXMLContentExtractor.ManagedSPI.ImageExtractionOptions>(imageExtractionOptionsPtr);
             var subfileExtractionOptions = Marshal.PtrToStructure<OfficeOpenXMLContentExtractor.ManagedSPI.SubfileExtractionOptions>(subfileExtractionOptionsPtr);
 
-            var pluginContext = new PluginContext(logger1, textExtractionOptions, imageExtractionOptions);
+            var pluginContext = new PluginContext(managedLogger, textExtractionOptions, imageExtractionOptions);
             // Only one plugin context is live at a time. Re-initializing drops every earlier
             // handle, so calls still carrying an old handle return MissingFile.
             map.Clear();
@@ -86,7 +86,7 @@ namespace OfficeOpenXMLContentExtractor
             var pluginConfiguration = Marshal.PtrToStructure<OfficeOpenXMLContentExtractor.ManagedSPI.PluginConfiguration>(pluginConfigurationPtr);
             // The OLE parser is configured once per Initialize with the stream, signature and
             // subfile charset settings.
-            OLEParser.Initialize(logger1, pluginConfiguration.m_streamConfiguration, pluginConfiguration.m_skipSubFilesWithSignatures, pluginConfiguration.m_imageSignatures, subfileExtractionOptions.m_defaultCharsetForSubfiles);
+            OLEParser.Initialize(managedLogger, pluginConfiguration.m_streamConfiguration, pluginConfiguration.m_skipSubFilesWithSignatures, pluginConfiguration.m_imageSignatures, subfileExtractionOptions.m_defaultCharsetForSubfiles);
 
             // if we have any config values in the configuration that we expect to override the default values, do so here
             if (!String.IsNullOrEmpty(pluginConfiguration.m_outputEncoding))

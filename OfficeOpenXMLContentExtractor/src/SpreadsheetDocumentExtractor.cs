@@ -408,9 +408,9 @@ namespace OfficeOpenXMLContentExtractor
                 {
                     do
                     {
-                        var sheetName = xmlReader.GetAttribute("r:id");
-                        var docName = xmlReader.GetAttribute("name");
-                        GetWorkSheetData(workbookPart, sheetName, docName, outStream);
+                        var relId = xmlReader.GetAttribute("r:id");
+                        var sheetName = xmlReader.GetAttribute("name");
+                        GetWorkSheetData(workbookPart, relId, sheetName, outStream);
                     }while (xmlReader.ReadToNextSibling("sheet")); 
                 }
 
@@ -616,9 +616,9 @@ namespace OfficeOpenXMLContentExtractor
                     {
                         outStream.Append(sheetName);// name of the worksheet
                     }
-                    else if (int.TryParse(headerFooterText[i].ToString(), out int a))
+                    else if (int.TryParse(headerFooterText[i].ToString(), out _))
                     {
-                        while (i + 1 < headerFooterText.Length && int.TryParse(headerFooterText[i + 1].ToString(), out int b))
+                        while (i + 1 < headerFooterText.Length && int.TryParse(headerFooterText[i + 1].ToString(), out _))
                         {
                             i++;
                         }
@@ -741,12 +741,12 @@ namespace OfficeOpenXMLContentExtractor
                                     
                                 }
                                 
-                                string currentCellT = commentReader.ReadElementString();
+                                string commentText = commentReader.ReadElementString();
                                 if (!withInternalNewLine)
                                 {
-                                    currentCellT = currentCellT.Replace('\n', ' ');
+                                    commentText = commentText.Replace('\n', ' ');
                                 }
-                                outStream.Append(currentCellT);
+                                outStream.Append(commentText);
                             }
                         }
 

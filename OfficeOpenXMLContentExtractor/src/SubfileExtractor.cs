@@ -125,8 +125,8 @@ namespace OfficeOpenXMLContentExtractor
 										streamToUse.Seek(0, SeekOrigin.Begin);
 										using (OpenMcdf.CompoundFile cf = new OpenMcdf.CompoundFile(streamToUse, OpenMcdf.CFSUpdateMode.ReadOnly, OpenMcdf.CFSConfiguration.SectorRecycle))
 										{
-											bool ignoreOriginalFile;
-											foreach (OLEParser.StreamInfo si in OLEParser.Parse(subFileName, cf, out ignoreOriginalFile))
+											bool shouldIncludeOriginal;
+											foreach (OLEParser.StreamInfo si in OLEParser.Parse(subFileName, cf, out shouldIncludeOriginal))
 											{
 												if (!si.IsImage)
 												{
@@ -142,7 +142,7 @@ namespace OfficeOpenXMLContentExtractor
 											}
 											// The parser can request that the whole OLE part be
 											// listed as a subfile too, after its inner streams.
-											if (ignoreOriginalFile)
+											if (shouldIncludeOriginal)
 											{
 												pluginContext.Logger.LogMessage(LogLevel.FINEST, "Adding original file to session as OLE, filename=" + subFileName, "SubfileExtractor.cs", 181);
 												subfilesList.Add(new OLEParser.SubfileEntry(subFileName, partUri, SubFileType.OLE));

@@ -104,8 +104,8 @@ namespace OfficeOpenXMLContentExtractor
             // byte order mark in any branch.
             if (outputEncoding == Encoding.UTF8)
             {
-                var utf16text = System.Text.Encoding.UTF8.GetBytes(textOutput);
-                outputStream.Write(utf16text, 0, utf16text.Length);
+                var utf8text = System.Text.Encoding.UTF8.GetBytes(textOutput);
+                outputStream.Write(utf8text, 0, utf8text.Length);
             }
             else if (outputEncoding == Encoding.UTF32)
             {
@@ -243,7 +243,7 @@ namespace OfficeOpenXMLContentExtractor
 
                                             // axis id -> number formatter of that axis
                                             Dictionary<string, SpreadsheetNumberFormatter> linksNumberFormatIdWithFormatter = new Dictionary<string, SpreadsheetNumberFormatter>();
-                                            List<(List<string> cats, List<string> vals)> contentsListOfSeries = new List<(List<string>, List<string>)>();
+                                            List<(List<string> cats, List<string> axisIds)> contentsListOfSeries = new List<(List<string>, List<string>)>();
 
 
                                             while (MoveToNextElement(plotAreaReader, plotAreaReaderSkipElementList))
@@ -257,7 +257,7 @@ namespace OfficeOpenXMLContentExtractor
                                                     // chart-type element, and the pair is stored even
                                                     // when both are empty.
                                                     List<string> categories = new List<string>();
-                                                    List<string> contents = new List<string>();
+                                                    List<string> axisIds = new List<string>();
                                                     using (XmlReader typeChartReader = plotAreaReader.ReadSubtree())
                                                     {
                                                         while (MoveToNextElement(typeChartReader, chartReaderSkipElementList))
@@ -360,14 +360,14 @@ namespace OfficeOpenXMLContentExtractor
                                                                     {
                                                                         if (typeChartReader.LocalName == "val")
                                                                         {
-                                                                            contents.Add(typeChartReader.Value);
+                                                                            axisIds.Add(typeChartReader.Value);
                                                                         }
                                                                     }
                                                                     break;
                                                             }
                                                         }
 
-                                                        contentsListOfSeries.Add((categories, contents));
+                                                        contentsListOfSeries.Add((categories, axisIds));
                                                     }
                                                 }
                                                 else if (plotAreaReader.LocalName == "catAx")
@@ -479,7 +479,7 @@ namespace OfficeOpenXMLContentExtractor
                                             // plot area has been read. The axes that carry the
                                             // number formats come after the chart-type elements,
                                             // so the axis id map is complete only at this point.
-                                            foreach ((List<string> cats, List<string> vals) contentsToAdd in contentsListOfSeries)
+                                            foreach ((List<string> cats, List<string> axisIds) contentsToAdd in contentsListOfSeries)
                                             {
                                                 // Formatter priority for each chart-type element is
                                                 // as follows. First comes the first of its axis ids
@@ -492,15 +492,15 @@ namespace OfficeOpenXMLContentExtractor
                                                 SpreadsheetNumberFormatter numberFormatterToUse = StyleFormattingTable.defaultFormatter;
 
                                                 bool atLeastOneValueFound = false;
-                                                foreach (var valueOfSeries in contentsToAdd.Item2)
+                                                foreach (var axisId in contentsToAdd.axisIds)
                                                 {
-                                                    if (string.IsNullOrEmpty(valueOfSeries))
+                                                    if (string.IsNullOrEmpty(axisId))
                                                     {
                                                         continue;
                                                     }
 
                                                     SpreadsheetNumberFormatter numberFormatter;
-                                                    if (linksNumberFormatIdWithFormatter.TryGetValue(valueOfSeries, out numberFormatter))
+                                                    if (linksNumberFormatIdWithFormatter.TryGetValue(axisId, out numberFormatter))
                                                     {
                                                         numberFormatterToUse = numberFormatter;
                                                         atLeastOneValueFound = true;
@@ -513,7 +513,7 @@ namespace OfficeOpenXMLContentExtractor
                                                     numberFormatterToUse = defaultFormatter;
                                                 }
 
-                                                foreach (var cat in contentsToAdd.Item1)
+                                                foreach (var cat in contentsToAdd.cats)
                                                 {
                                                     outStream.Append(numberFormatterToUse.Format(cat));
                                                     outStream.AppendNewLine();

@@ -765,10 +765,10 @@ namespace OfficeOpenXMLContentExtractor
                     // A checked element with no attributes means true and writes X. Once any
                     // attribute is seen the flag is cleared, so only a true val writes X. Default
                     // and checked can each add an X.
-                    bool attributeFound = true;
+                    bool hasNoAttributes = true;
                     while (reader.MoveToNextAttribute())
                     {
-                        attributeFound = false;
+                        hasNoAttributes = false;
                         if (reader.LocalName == "val")
                         {
                             string isChecked = reader.Value;
@@ -776,7 +776,7 @@ namespace OfficeOpenXMLContentExtractor
                                 textOutput.Append("X");
                         }
                     }
-                    if (attributeFound)
+                    if (hasNoAttributes)
                         textOutput.Append("X");
                 }
             }
@@ -847,8 +847,8 @@ namespace OfficeOpenXMLContentExtractor
                                         {
                                             case "val":
                                                 {
-                                                    string lid = reader.Value;
-                                                    if (!string.IsNullOrEmpty(lid) && GetStyle(lid, out Style paraStyle))
+                                                    string val = reader.Value;
+                                                    if (!string.IsNullOrEmpty(val) && GetStyle(val, out Style paraStyle))
                                                         activeStyle = Style.Resolve(activeStyle, paraStyle);
                                                 }
                                                 break;
