@@ -548,13 +548,13 @@ namespace OfficeOpenXMLContentExtractor
                     // is bounded by the bytes actually left in the stream.
                     int remainingSizeToRead = (int)nativeDataStream.Length;
                     // total native data size (4 bytes)
-                    if ((uint)Utility.CheckSizeAndReadUInt32(dataStream, ref remainingSizeToRead) != nativeDataStream.Length - 4)
+                    if (Utility.CheckSizeAndReadUInt32(dataStream, ref remainingSizeToRead) != nativeDataStream.Length - 4)
                     {
                         throw new UnknownOLE10NativeStreamException(1);
                     }
 
                     // marker - seems to be always 2 (2 bytes)
-                    if (Utility.CheckSizeAndReadUInt16(dataStream, ref remainingSizeToRead) != 2)
+                    if (Utility.CheckSizeAndReadUInt16(dataStream, ref remainingSizeToRead) != PACKET_HEADER_SIGNATURE)
                     {
                         throw new UnknownOLE10NativeStreamException(2);
                     }
@@ -564,7 +564,7 @@ namespace OfficeOpenXMLContentExtractor
                     Utility.ReadNullTerminatedAnsiString(dataStream, ref remainingSizeToRead);
 
                     // maker - seems to 0 0 3 0
-                    if (Utility.CheckSizeAndReadUInt32(dataStream, ref remainingSizeToRead) != 196608)
+                    if (Utility.CheckSizeAndReadUInt32(dataStream, ref remainingSizeToRead) != PACKET_HEADER_END)
                     {
                         throw new UnknownOLE10NativeStreamException(3);
                     }

@@ -55,7 +55,7 @@ namespace OfficeOpenXMLContentExtractor
 
         private const long MEGABYTE = 1048576L;
         private const long heapSizeThresholdDefault = 200 * MEGABYTE;
-        private static long heapSizeThreshold = 200 * MEGABYTE;
+        private static long heapSizeThreshold = heapSizeThresholdDefault;
         private static OfficeOpenXMLContentExtractor.ManagedSPI.Encoding outputEncoding = OfficeOpenXMLContentExtractor.ManagedSPI.Encoding.UTF16;
 
         static void Main(string[] args)

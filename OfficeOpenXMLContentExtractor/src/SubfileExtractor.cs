@@ -322,7 +322,7 @@ namespace OfficeOpenXMLContentExtractor
 				// Copies in chunks of up to 80 KB (81,920 bytes) until Read returns 0.
 				while ((count = readStream.Read(tmpBuffer, 0, tmpBuffer.Length)) != 0)
 				{
-					((ManagedOutputStream)(object)writeStream).Write(ptr, count);
+					((ManagedOutputStream)writeStream).Write(ptr, count);
 				}
 			}
 			catch (Exception e)

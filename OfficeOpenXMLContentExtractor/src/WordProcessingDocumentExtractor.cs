@@ -1145,7 +1145,7 @@ namespace OfficeOpenXMLContentExtractor
 
         private void ExtractHyperlink(OpenXmlPart currentPart, string relationshipId, FormattingStringBuilder textOutput)
         {
-            var uri = currentPart.GetReferenceRelationship(relationshipId).Uri.OriginalString.ToString();
+            var uri = currentPart.GetReferenceRelationship(relationshipId).Uri.OriginalString;
             if (!string.IsNullOrEmpty(uri))
                 WriteHyperlink(textOutput, uri);
         }
